@@ -622,6 +622,8 @@ namespace Orquesta.BusinessLogic
                     dynamic response_get = null;
                     int cReintentos = 0;
                     Console.WriteLine("orquesta - Metodo: GET URL: " + url);
+                    while (true)
+                    {
                     HttpRequestMessage request_get;
                     if (url.StartsWith($"http:") || url.StartsWith($"https:"))
                     {
@@ -632,8 +634,6 @@ namespace Orquesta.BusinessLogic
                     {
                         request_get = KrakenD.NewRequest(HttpMethod.Get, url);
                     }
-                    while (true)
-                    {
                         var result = KrakenD.SendSync(request_get).Result;
                         response_get = JsonConvert.DeserializeObject<ExpandoObject>(result, new ExpandoObjectConverter());
 
