@@ -198,7 +198,7 @@ namespace Orquesta.BusinessLogic
                 bool isAuth = (bool)_contexto.contextoOutput["_isAuth"];
 
                 // Buscar y actualizar parámetros de SERVER en el output de la operación
-                if (((IDictionary<string, Object>)output).ContainsKey("_server_variables"))
+                if (output != null && ((IDictionary<string, Object>)output).ContainsKey("_server_variables"))
                 {
                     dynamic ex = output as dynamic;
                     /*
@@ -654,7 +654,7 @@ namespace Orquesta.BusinessLogic
                         if (!url.StartsWith("http"))
                         {
                             // Manejo de errores internos Krakend
-                            if (response_get == null || response_get is ErrorResultPrimitiva)
+                            if (response_get == null || JsonConvert.DeserializeObject<ErrorResultPrimitiva>(result).titulo != null)
                             {
                                 Console.WriteLine($"orquesta - ERROR : {url} : {response_get}");
                                 ConexionMiniplan nodoError = nodo.conexiones.FirstOrDefault(n => { return n.tipoConexion.Equals("ERROR"); });
@@ -801,7 +801,7 @@ namespace Orquesta.BusinessLogic
                                 int indFin2 = body.IndexOf("},", index);
                                 if (indIni != -1)
                                 {
-                                    if (indFin2 != -1)
+                                    if (indFin2 != -1 && indFin2 == indFin)
                                     {
                                         var p1 = body.Substring(0, indIni - 1);
                                         var p2 = body.Substring(indFin2 + 1);
@@ -882,7 +882,7 @@ namespace Orquesta.BusinessLogic
                     if (!url.StartsWith("http"))
                     {
                         // Manejo de errores internos Krakend
-                        if (response_post == null || response_post is ErrorResultPrimitiva)
+                        if (response_post == null || JsonConvert.DeserializeObject<ErrorResultPrimitiva>(response_s).titulo != null)
                         {
                             Console.WriteLine($"orquesta - ERROR : {url} : {response_post}");
                             Console.WriteLine($"orquesta - ERROR : Body : {body}");

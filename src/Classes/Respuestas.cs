@@ -15,6 +15,9 @@ namespace Orquesta.Classes
         public string template { get; set; }
     }
 
+    /// <summary>
+    /// The error that a service behind the gateway answers for a primitive, in place of {"value": ...}.
+    /// </summary>
     public class ErrorResultPrimitiva : ErrorResult
     {
     }

@@ -81,6 +81,24 @@ namespace Orquesta.Tests
         }
 
         [Fact]
+        public async Task AnErrorAnswerOfTheGatewayTakesTheErrorConnection()
+        {
+            var resultado = await _orquestador.Operacion(7, "err", new { operacion = "error" });
+            Assert.Equal("Error", (string)resultado["data"]!["template"]!);
+        }
+
+        [Fact]
+        public async Task AnOperationEndingOnAPrimitiveSendsItWithoutTheUnsetArrayItemAndIsNotUndone()
+        {
+            var resultado = await _orquestador.Operacion(7, "lista", new { operacion = "lista" });
+            Assert.Equal(JTokenType.Null, resultado["data"]!.Type);
+            var lista = (await _orquestador.Documento("listas/1"))["value"]!;
+            Assert.Equal("ALTA_LISTA", (string)lista["header"]!["primitiva"]!);
+            Assert.Equal(1, lista["body"]!["items"]!.Count());
+            Assert.Equal(1, (int)lista["body"]!["otro"]!["x"]!);
+        }
+
+        [Fact]
         public async Task ServerVariablesAreKeptForTheCacheToken()
         {
             var variables = new[] { new { context = "pref", variable = "moneda", data = "USD" } };
