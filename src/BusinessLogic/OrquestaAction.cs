@@ -1049,9 +1049,9 @@ namespace Orquesta.BusinessLogic
                     }
 
                     IDictionary<string, Object> x = null;
-                    if (context is IList<ExpandoObject> l)
+                    if (context is IEnumerable<object> l)
                     {
-                        x = l.LastOrDefault();
+                        x = l.LastOrDefault() as IDictionary<string, Object>;
                     }
                     else
                     {
@@ -1068,9 +1068,9 @@ namespace Orquesta.BusinessLogic
                             if (val.Count() > 1)
                             {
                                 IDictionary<string, object> e = null;
-                                foreach (var item in (List<ExpandoObject>)x[param.nombre])
+                                foreach (IDictionary<string, object> item in (System.Collections.IList)x[param.nombre])
                                 {
-                                    if (item.Equals(val))
+                                    if (JsonConvert.SerializeObject(item).Equals(JsonConvert.SerializeObject(val)))
                                     {
                                         e = item;
                                         break;
@@ -1078,7 +1078,7 @@ namespace Orquesta.BusinessLogic
                                 }
                                 if (e == null)
                                 {
-                                    ((List<ExpandoObject>)x[param.nombre]).Add(val);
+                                    ((System.Collections.IList)x[param.nombre]).Add(val);
                                     context = val;
                                 }
                                 else
@@ -1098,7 +1098,7 @@ namespace Orquesta.BusinessLogic
                                 {
                                     try
                                     {
-                                        List<ExpandoObject>? ll = (List<ExpandoObject>)x[param.nombre];
+                                        System.Collections.IList ll = (System.Collections.IList)x[param.nombre];
                                         context = ll[ll.Count - 1];
                                     }
                                     catch (Exception ex) { }

@@ -65,6 +65,15 @@ namespace Orquesta.Tests
         }
 
         [Fact]
+        public async Task AScreenWithAnArrayTemplateShownAgainInALaterStepKeepsItsItem()
+        {
+            var pantalla = await _orquestador.Operacion(7, "carrito", new { operacion = "carrito", data = new { id = 5 } });
+            var otraVez = await _orquestador.Operacion(7, "carrito", new { operacion = "carrito", token = (string)pantalla["token"]!, data = new { } });
+            Assert.Equal("Carrito", (string)otraVez["data"]!["template"]!);
+            Assert.Equal(5, (int)otraVez["data"]!["items"]!.Single()["id"]!);
+        }
+
+        [Fact]
         public async Task AnIterationRunsItsScriptForEachItem()
         {
             var resultado = await _orquestador.Operacion(7, "it", new { operacion = "iteracion" });
