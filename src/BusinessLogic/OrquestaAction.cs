@@ -529,7 +529,7 @@ namespace Orquesta.BusinessLogic
                     }
                 }
             }
-            return transformador.formula;
+            return evaluFormula;
         }
 
         private object EvaluarCondicionValor(TransformadorMiniplanConexion transformador)
@@ -697,7 +697,7 @@ namespace Orquesta.BusinessLogic
                             _contexto.contextoOutput["_errorMessage"] = "Error respuesta nula";
                             throw new Exception(_contexto.contextoOutput["_errorMessage"].ToString());
                         }
-                        Thread.Sleep(nodo.primitiva.tiempoEsperaReintentos.Value);
+                        Thread.Sleep(nodo.primitiva.tiempoEsperaReintentos ?? 0);
                     }
                     if (_contexto.contextoOutput.ContainsKey(nodo.nombre))
                     {

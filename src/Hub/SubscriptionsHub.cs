@@ -160,7 +160,8 @@ namespace Orquesta.Hub
                 {
                     lock (concurrentLock)
                     {
-                        var monitorData = _monitores[key];
+                        if (!_monitores.TryGetValue(key, out Monitor monitorData))
+                            continue;
                         //
                         // chequea si es el monitor "raiz" de la cadena
                         //  si  es asi la quita de la lista el monitor, si borra el monitor siguiente en la cadena, se romperia la cadena
@@ -432,7 +433,8 @@ namespace Orquesta.Hub
             {
                 lock (concurrentLock)
                 {
-                    var monitorData = _monitores[key];
+                    if (!_monitores.TryGetValue(key, out Monitor monitorData))
+                        continue;
                     //
                     // chequea si es el monitor "raiz" de la cadena
                     //  si  es asi la quita de la lista el monitor, si borra el monitor siguiente en la cadena, se romperia la cadena
