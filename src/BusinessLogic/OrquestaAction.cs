@@ -161,8 +161,7 @@ namespace Orquesta.BusinessLogic
                 if (variables != null)
                 {
                     Dictionary<string, object>? varPerFlow = new Dictionary<string, object>();
-                    IDictionary<string, object>? dictVariablesKeyFlatValue = null;
-                    dictVariablesKeyFlatValue = JsonConvert.DeserializeObject<ExpandoObject>(variables.ToString(), new ExpandoObjectConverter()) as ExpandoObject;
+                    IDictionary<string, object>? dictVariablesKeyFlatValue = JsonConvert.DeserializeObject<ExpandoObject>(variables.ToString(), new ExpandoObjectConverter());
                     foreach (KeyValuePair<string, object> var in dictVariablesKeyFlatValue)
                     {
                         string[] keys = var.Key.Split('.');
@@ -200,7 +199,7 @@ namespace Orquesta.BusinessLogic
                 // Buscar y actualizar parámetros de SERVER en el output de la operación
                 if (output != null && ((IDictionary<string, Object>)output).ContainsKey("_server_variables"))
                 {
-                    dynamic ex = output as dynamic;
+                    dynamic ex = output;
                     /*
                         {
                             _server_variables : [
@@ -226,7 +225,7 @@ namespace Orquesta.BusinessLogic
                     var vs = _cache.Get("variables_" + cacheToken);
                     IDictionary<string, object>? newVariables = null;
                     if (vs != null)
-                        newVariables = JsonConvert.DeserializeObject<ExpandoObject>(vs.ToString(), new ExpandoObjectConverter()) as IDictionary<string, object>;
+                        newVariables = JsonConvert.DeserializeObject<ExpandoObject>(vs.ToString(), new ExpandoObjectConverter());
                     else
                         newVariables = new Dictionary<string, object>();
 
@@ -624,16 +623,16 @@ namespace Orquesta.BusinessLogic
                     Console.WriteLine("orquesta - Metodo: GET URL: " + url);
                     while (true)
                     {
-                    HttpRequestMessage request_get;
-                    if (url.StartsWith($"http:") || url.StartsWith($"https:"))
-                    {
-                        request_get = KrakenD.NewRequestExternal(HttpMethod.Get, url);
-                        if (header != "") { request_get.Headers.Add(header, headerValue); }
-                    }
-                    else
-                    {
-                        request_get = KrakenD.NewRequest(HttpMethod.Get, url);
-                    }
+                        HttpRequestMessage request_get;
+                        if (url.StartsWith($"http:") || url.StartsWith($"https:"))
+                        {
+                            request_get = KrakenD.NewRequestExternal(HttpMethod.Get, url);
+                            if (header != "") { request_get.Headers.Add(header, headerValue); }
+                        }
+                        else
+                        {
+                            request_get = KrakenD.NewRequest(HttpMethod.Get, url);
+                        }
                         var result = KrakenD.SendSync(request_get).Result;
                         response_get = JsonConvert.DeserializeObject<ExpandoObject>(result, new ExpandoObjectConverter());
 
@@ -840,20 +839,18 @@ namespace Orquesta.BusinessLogic
 
                     Console.WriteLine($"orquesta - Metodo: {metodo} URL: {url} Body: {body}");
 
-                    string result_post;
+                    string response_s;
                     if (url.StartsWith($"http:") || url.StartsWith($"https:"))
                     {
                         var request = KrakenD.NewRequestExternal(metodo, url, body);
                         if (header != "") { request.Headers.Add(header, headerValue); }
-                        result_post = KrakenD.SendSync(request).Result;
+                        response_s = KrakenD.SendSync(request).Result;
                     }
                     else
                     {
                         HttpRequestMessage request = KrakenD.NewRequest(metodo, url, body);
-                        result_post = KrakenD.SendSync(request).Result;
+                        response_s = KrakenD.SendSync(request).Result;
                     }
-
-                    string response_s = result_post;
 
                     if (!string.IsNullOrEmpty(nodo.primitiva.monitor))
                     {
