@@ -69,7 +69,7 @@ namespace Orquesta.Hub
             // Throws if the user has no UserData claim or its value is not an integer, so an
             // unauthenticated call fails here.
             int idUsuario = Convert.ToInt32(Context.User.Claims.FirstOrDefault(x => x.Type == ClaimTypes.UserData).Value);
-            string cacheToken = Convert.ToString(Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value);
+            string cacheToken = Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value;
          
 
             // Including the connection id lets the same user subscribe the same group from several
@@ -110,11 +110,9 @@ namespace Orquesta.Hub
                         // not changed while the query over it is being enumerated.
                         foreach(var k in keysMonitores)
                         {
-                            _monitores_desconectados.TryRemove(k, out Monitor m);
+                            _monitores_desconectados.TryRemove(k, out _);
 
                         }
-                        connections = null;
-                        keysMonitores = null;
                 }
             }
 
@@ -131,7 +129,7 @@ namespace Orquesta.Hub
         {
            
             int idUsuario = Convert.ToInt32(Context.User.Claims.FirstOrDefault(x => x.Type == ClaimTypes.UserData).Value);
-            string cacheToken = Convert.ToString(Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value);
+            string cacheToken = Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value;
           
 
             Console.WriteLine($"Hub: usuario {idUsuario} desubscripto del monitor {monitor}");
@@ -155,7 +153,7 @@ namespace Orquesta.Hub
                             }
                 }
                 // quita la conexion del pool para que no siga notificandose
-                _connectionPool.TryRemove(id, out SynchronizationData xConnection);
+                _connectionPool.TryRemove(id, out _);
                 foreach (var key in keysmonitores)
                 {
                     lock (concurrentLock)
@@ -202,7 +200,7 @@ namespace Orquesta.Hub
                             return false;
                         }))
                         {
-                            _monitores.TryRemove(key, out Monitor xmon);
+                            _monitores.TryRemove(key, out _);
                         }
                     }
                 }
@@ -266,7 +264,7 @@ namespace Orquesta.Hub
         /// Polls every monitor of the client's group that is due and sends "response" to the
         /// client's connection when a response differs from the stored one.
         /// </summary>
-        public static void ExecuteMonitorPadres(IHubContext<SubscriptionsHub> _hubContext, KeyValuePair<string, SynchronizationData> client)
+        public static void ExecuteMonitorPadres(IHubContext<SubscriptionsHub> hubContext, KeyValuePair<string, SynchronizationData> client)
         {
 
             // busca los monitores
@@ -328,7 +326,7 @@ namespace Orquesta.Hub
 
                                 // Only the monitor group name is sent; the client is expected to
                                 // query again for the data.
-                                _hubContext.Clients.Client(parts[0]).SendAsync("response", resp);
+                                hubContext.Clients.Client(parts[0]).SendAsync("response", resp);
                             }
                             _monitores[mon.Key].lastChecked = DateTime.Now;
                         }
@@ -380,7 +378,7 @@ namespace Orquesta.Hub
                                 };
                                 Console.WriteLine("HubS: señalizando con consulta al cliente " + parts[1] + " token " + parts[3]);
 
-                                _hubContext.Clients.Client(parts[0]).SendAsync("response", resp);
+                                hubContext.Clients.Client(parts[0]).SendAsync("response", resp);
                             }
                             _monitores[mon.Key].lastChecked = DateTime.Now;
                         }
@@ -410,7 +408,7 @@ namespace Orquesta.Hub
             var conns = _connectionPool.Where(m => m.Key.StartsWith(Context.ConnectionId)).ToList();
             List<string> keysmonitores = new List<string>();
             // Throws when the cacheToken claim is missing, before any cleanup is done.
-            string cacheToken = Convert.ToString(Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value);
+            string cacheToken = Context.User.Claims.FirstOrDefault(x => x.Type == "cacheToken").Value;
 
             foreach (var conn in conns)
             {
@@ -426,7 +424,7 @@ namespace Orquesta.Hub
                             }
                 }
                 // quita la conexion del pool para que no siga notificandose
-                _connectionPool.TryRemove(conn.Key, out SynchronizationData xConnection);
+                _connectionPool.TryRemove(conn.Key, out _);
 
             }
             foreach (var key in keysmonitores)
@@ -477,7 +475,7 @@ namespace Orquesta.Hub
                         // A clone is stored so that later changes through the live dictionary do
                         // not reach the saved copy.
                         _monitores_desconectados.TryAdd(key, (Monitor) _monitores[key].Clone());
-                        _monitores.TryRemove(key, out Monitor xmon );
+                        _monitores.TryRemove(key, out _);
                     }
                     //
                     // hay que guardar la lista de monitores por si hubiera un reconnnect, en ese caso deberia recrear los monitores.
@@ -519,8 +517,7 @@ namespace Orquesta.Hub
                 obj.Remove(tag);
 
             }
-            string keyBody = Newtonsoft.Json.JsonConvert.SerializeObject(parsedJson);
-            return keyBody;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(parsedJson);
         }
     }
 
